@@ -32,7 +32,7 @@ namespace System.Management
 
             var name = Regex.Replace(match.Groups[1].Value, @"\\(.)", "$1");
             return new ManagementObjectCollection(ServicesFile.Read()
-                .Where(s => string.Equals(s[ServicesFile.Name], name, StringComparison.OrdinalIgnoreCase))
+                .Where(s => ServicesFile.IsNamed(s, name))
                 .Select(s => new ManagementObject(s)));
         }
 

@@ -94,9 +94,14 @@ namespace System.ServiceProcess
         /// <summary>
         /// Service names are case-insensitive, as on Windows.
         /// </summary>
+        public static bool IsNamed(string[] service, string name)
+        {
+            return string.Equals(service[Name], name, StringComparison.OrdinalIgnoreCase);
+        }
+
         public static string[] Find(string name, List<string[]> services = null)
         {
-            return (services ?? Read()).FirstOrDefault(s => string.Equals(s[Name], name, StringComparison.OrdinalIgnoreCase))
+            return (services ?? Read()).FirstOrDefault(s => IsNamed(s, name))
                 ?? throw new InvalidOperationException("Service " + name + " was not found on computer '.'.");
         }
 
