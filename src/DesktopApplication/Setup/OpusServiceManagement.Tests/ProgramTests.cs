@@ -22,8 +22,10 @@ namespace DesktopApplication.Setup.OpusServiceManagement.Tests
         public ProgramTests()
         {
             Environment.SetEnvironmentVariable("TMPDIR", _folder);
-            Environment.SetEnvironmentVariable("WINDOWS_SERVICES_FILE", Path.Combine(_folder, "services.txt"));
+            Environment.SetEnvironmentVariable("WINDOWS_SERVICES_FILE", ServicesFile);
         }
+
+        private string ServicesFile => Path.Combine(_folder, "services.txt");
 
         private static string RecordFile => SetupUtils.GetTempOpusOnlineFilePath();
 
@@ -44,12 +46,12 @@ namespace DesktopApplication.Setup.OpusServiceManagement.Tests
         /// </summary>
         private void Seed(params string[] services)
         {
-            File.WriteAllLines(Environment.GetEnvironmentVariable("WINDOWS_SERVICES_FILE"), services.Select(s => s + "|LocalSystem|/opt/svc"));
+            File.WriteAllLines(ServicesFile, services.Select(s => s + "|LocalSystem|/opt/svc"));
         }
 
         private string[] Services()
         {
-            return File.ReadAllLines(Environment.GetEnvironmentVariable("WINDOWS_SERVICES_FILE")).Select(s => s.Replace("|LocalSystem|/opt/svc", "")).ToArray();
+            return File.ReadAllLines(ServicesFile).Select(s => s.Replace("|LocalSystem|/opt/svc", "")).ToArray();
         }
 
         [Fact]
