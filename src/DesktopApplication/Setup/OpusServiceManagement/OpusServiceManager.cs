@@ -315,10 +315,13 @@ namespace DesktopApplication.Setup.OpusServiceManagement
 
                 foreach (Process p in Process.GetProcessesByName("Opus.Online.OnlineBooking.Backend.Service"))
                 {
-                    if (p.Modules[0].FileName.ToString().Equals(path.Trim('"')))
+                    using (p)
                     {
-                        p.Kill();
-                        numberOfProcessesTerminated++;
+                        if (p.Modules[0].FileName.ToString().Equals(path.Trim('"')))
+                        {
+                            p.Kill();
+                            numberOfProcessesTerminated++;
+                        }
                     }
                 }
                 Trace.WriteLine(numberOfProcessesTerminated + " processes terminated.");
