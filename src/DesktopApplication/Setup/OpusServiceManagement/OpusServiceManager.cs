@@ -317,7 +317,7 @@ namespace DesktopApplication.Setup.OpusServiceManagement
                 {
                     using (p)
                     {
-                        if (p.Modules[0].FileName.ToString().Equals(path.Trim('"')))
+                        if (p.Modules[0].FileName.Equals(path.Trim('"')))
                         {
                             p.Kill();
                             numberOfProcessesTerminated++;
