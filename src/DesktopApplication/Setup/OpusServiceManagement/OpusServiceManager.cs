@@ -136,7 +136,7 @@ namespace DesktopApplication.Setup.OpusServiceManagement
                     return false;
                 }
 
-                // Already belongs to
+                // Already runs under accountName
                 if (service["StartName"]?.ToString() == accountName)
                 {
                     return true;
